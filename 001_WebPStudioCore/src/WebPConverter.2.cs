@@ -44,7 +44,7 @@ public sealed class WebPConverter
         Validate(options); cancellation.ThrowIfCancellationRequested();
         using var input = OpenValidated(path); using var source = ReadImage(input, path); var sourceAnalysis = SourceAnalysis.Read(input, source); long original = input.Length; source.AutoOrient();
         sourceAnalysis = ColorProcessing.Normalize(source, sourceAnalysis, cancellation);
-        if (options.Preset != WebPreset.Original) ResizeWidth(source, WebPresets.Get(options.Preset).MaximumWidth);
+        if (options.Preset != WebPreset.None) ResizeWidth(source, WebPresets.Get(options.Preset).MaximumWidth);
         else if (options.CustomResize is { } resize)
         {
             var (width, height) = resize.Calculate(source.Width, source.Height);
@@ -80,7 +80,7 @@ public sealed class WebPConverter
             if (exported.Any(i => i.Format == format && i.Width == image.Width && i.Height == image.Height)) continue;
             var warnings = new List<string>();
             if (encoded.TargetMet == false) warnings.Add("TargetNotMet");
-            if (options.Mode == QualityMode.Auto && encoded.Similarity is < AutoSimilarityThreshold) warnings.Add("AutoBalanced");
+            if (options.Mode == QualityMode.Automatic && encoded.Similarity is < AutoSimilarityThreshold) warnings.Add("AutoBalanced");
             if (encoded.Bytes.Length > original) warnings.Add("OutputLarger");
             // The encoded image is narrower than requested only when EncodeTarget reduced it to
             // fit the budget.
@@ -113,7 +113,7 @@ public sealed class WebPConverter
         if (!Enum.IsDefined(options.Mode) || !Enum.IsDefined(options.Preset)) throw TextCatalog.Argument("Error.QualityMode");
         if (options.Quality is < 1 or > 100) throw TextCatalog.Argument("Error.Quality");
         if (options.MaxDimension is < 0 or > 16_383) throw TextCatalog.Argument("Error.MaxDimension");
-        if (options.Preset == WebPreset.Original)
+        if (options.Preset == WebPreset.None)
         {
             options.CustomResize?.Validate();
             // A maximum dimension and a custom resize both decide the size, so giving both at once
@@ -125,7 +125,7 @@ public sealed class WebPConverter
     private static Encoded EncodeQuality(IMagickImage<ushort> source, ExportFormat format, ConversionOptions options, CancellationToken cancellation, Action<LocalizedMessage>? report)
     {
         bool lossless = options.Mode == QualityMode.Lossless;
-        if (options.Mode != QualityMode.Auto) return new(EncodeFormat(source, format, lossless ? 100 : options.Quality, lossless), lossless ? 100 : options.Quality, lossless, null);
+        if (options.Mode != QualityMode.Automatic) return new(EncodeFormat(source, format, lossless ? 100 : options.Quality, lossless), lossless ? 100 : options.Quality, lossless, null);
         // The reference and each decoded candidate are both reduced to at most 1280 px at 8 bits,
         // so their RGBA buffers have the same dimensions for the comparison.
         using var comparison = source.Clone(); ResizeDown(comparison, 1280); comparison.Depth = 8;

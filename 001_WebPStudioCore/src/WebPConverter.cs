@@ -39,6 +39,19 @@ public sealed record ConversionResult(
     public bool HasWarnings => Images.Any(i => i.Warnings.Count > 0);
 }
 
+/// <summary>
+/// One exported file. Warnings holds the text keys of the warnings that the export raised, and is
+/// empty, never null, when it raised none.
+/// </summary>
+public sealed record ExportedImage(
+    string Path, ExportFormat Format, long Bytes, uint Width, uint Height, int Quality, bool Lossless, double? Similarity,
+    bool? TargetMet = null, IReadOnlyList<string>? Warnings = null)
+{
+    public IReadOnlyList<string> Warnings { get; init; } = Warnings ?? [];
+
+    public string FormatName => Format == ExportFormat.Avif ? "AVIF" : "WebP";
+}
+
 public static class FileSize
 {
     /// <summary>
