@@ -1,7 +1,7 @@
 // Stands in for the Magick.NET-Q16-AnyCPU package, which no registry here serves: the image,
 // pixel and collection types that WebPStudio.Core calls. Pixels keep Q16's 16-bit quantum at this
 // surface while Magick.NET-Q8-AnyCPU does the work: a value v crosses to Q8 as v / 257 rounded
-// and comes back as v x 257.
+// and comes back as v x 257. Properties that the Core only sets have no getter.
 extern alias Q8;
 
 namespace ImageMagick;
@@ -11,13 +11,13 @@ public interface IMagickImage<TQuantumType> : IDisposable where TQuantumType : s
     uint Width { get; }
     uint Height { get; }
     uint Depth { get; set; }
-    uint Quality { get; set; }
+    uint Quality { set; }
     MagickFormat Format { get; }
     bool HasAlpha { get; }
     ColorSpace ColorSpace { get; set; }
-    ColorType ColorType { get; set; }
-    FilterType FilterType { get; set; }
-    MagickColor? BackgroundColor { get; set; }
+    ColorType ColorType { set; }
+    FilterType FilterType { set; }
+    MagickColor BackgroundColor { set; }
     MagickImageSettings Settings { get; }
     void AutoOrient();
     void Strip();
@@ -58,17 +58,13 @@ public sealed class MagickImage : IMagickImage<ushort>
     public uint Width => _image.Width;
     public uint Height => _image.Height;
     public uint Depth { get => _image.Depth; set => _image.Depth = value; }
-    public uint Quality { get => _image.Quality; set => _image.Quality = value; }
+    public uint Quality { set => _image.Quality = value; }
     public MagickFormat Format => Names.Map(_image.Format, MagickFormat.Unknown);
     public bool HasAlpha => _image.HasAlpha;
     public ColorSpace ColorSpace { get => Names.Map(_image.ColorSpace, ColorSpace.Undefined); set => _image.ColorSpace = Names.Map(value, Q8::ImageMagick.ColorSpace.Undefined); }
-    public ColorType ColorType { get => Names.Map(_image.ColorType, ColorType.TrueColor); set => _image.ColorType = Names.Map(value, Q8::ImageMagick.ColorType.Undefined); }
-    public FilterType FilterType { get => Names.Map(_image.FilterType, FilterType.Lanczos); set => _image.FilterType = Names.Map(value, Q8::ImageMagick.FilterType.Undefined); }
-    public MagickColor? BackgroundColor
-    {
-        get => _image.BackgroundColor is Q8::ImageMagick.MagickColor color ? new MagickColor(color) : null;
-        set => _image.BackgroundColor = value?.Value;
-    }
+    public ColorType ColorType { set => _image.ColorType = Names.Map(value, Q8::ImageMagick.ColorType.Undefined); }
+    public FilterType FilterType { set => _image.FilterType = Names.Map(value, Q8::ImageMagick.FilterType.Undefined); }
+    public MagickColor BackgroundColor { set => _image.BackgroundColor = value.Value; }
     public MagickImageSettings Settings => new(_image.Settings);
 
     public void AutoOrient() => MagickException.Run(_image.AutoOrient);
