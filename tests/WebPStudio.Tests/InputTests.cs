@@ -20,7 +20,8 @@ public sealed class InputTests : IDisposable
         Assert.Equal((file, new FileInfo(file).Length, 300u, 150u), (info.Path, info.Bytes, info.Width, info.Height));
         Assert.Equal((96, 48), TestImages.PngSize(info.Thumbnail));
         Assert.Equal((16u, true, "HdrNotSignaled"), (info.Analysis!.BitDepth, info.Analysis.HasTransparency, info.Analysis.DynamicRangeKey));
-        Assert.Equal((8u, false), (_converter.Inspect(_folder.Write("plain.png", TestImages.Photo(10, 10))).Analysis!.BitDepth, _converter.Inspect(_folder.Path + "/plain.png").Analysis!.HasTransparency));
+        var plain = _converter.Inspect(_folder.Write("plain.png", TestImages.Photo(10, 10))).Analysis!;
+        Assert.Equal((8u, false), (plain.BitDepth, plain.HasTransparency));
     }
 
     [Fact]

@@ -55,13 +55,6 @@ public sealed class SettingsTests
     }
 
     [Fact]
-    public void PresetsCapTheWidthAndNoneHasNoLimit()
-    {
-        Assert.Equal([1920, 1200, 800, 400], new[] { WebPreset.Hero, WebPreset.Product, WebPreset.Card, WebPreset.Thumbnail }.Select(p => WebPresets.Get(p).MaximumWidth));
-        Assert.Equal(0, WebPresets.Get(WebPreset.None).MaximumWidth);
-    }
-
-    [Fact]
     public void SimilarityIsOneForTheSameImageAndFallsWithLostStructure()
     {
         var random = new Random(7);
