@@ -209,10 +209,10 @@ public sealed class WebPConverter
         // Lossy AVIF quality is capped at 99, so only the lossless path ever encodes at 100.
         using var image = source.Clone(); image.Depth = 8; image.Quality = (uint)(lossless ? 100 : Math.Min(quality, 99));
         image.Settings.SetDefine(MagickFormat.Heic, "speed", 6);
-        // Lossless uses full 4:4:4 chroma, and its cicp value differs from lossy only in the last
-        // field, matching that choice.
+        // Lossless uses full 4:4:4 chroma, the identity matrix (0) and full range (the fourth cicp
+        // field), so every 8-bit value comes back unchanged; lossy uses BT.709 (1).
         image.Settings.SetDefine(MagickFormat.Heic, "chroma", lossless ? "444" : "420");
-        image.Settings.SetDefine(MagickFormat.Heic, "cicp", lossless ? "1/13/0" : "1/13/1");
+        image.Settings.SetDefine(MagickFormat.Heic, "cicp", lossless ? "1/13/0/1" : "1/13/1");
         return image.ToByteArray(MagickFormat.Avif);
     }
     private static void ResizeWidth(IMagickImage<ushort> source, int width)

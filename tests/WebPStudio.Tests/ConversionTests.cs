@@ -34,11 +34,13 @@ public sealed class ConversionTests : IDisposable
         string file = _folder.Write("photo.png", TestImages.Photo(40, 30));
 
         var manual = Convert(file, new ConversionOptions(_folder.Output, QualityMode.Manual, 37));
-        var lossless = Convert(file, new ConversionOptions(_folder.Output, QualityMode.Lossless, 37));
+        var lossless = Convert(file, new ConversionOptions(_folder.Output, QualityMode.Lossless, 37, ExportAvif: true));
 
         Assert.Equal((37, false, (double?)null), (manual.Quality, manual.Lossless, manual.Similarity));
         Assert.Equal((100, true), (lossless.Quality, lossless.Lossless));
         Assert.Equal(Path.Combine(_folder.Output, "photo (2).webp"), lossless.OutputPath);
+        byte[] Pixels(string path) => new ImageMagick.MagickImage(File.ReadAllBytes(path), new ImageMagick.MagickReadSettings()).ToByteArray(ImageMagick.MagickFormat.Rgba);
+        Assert.All(lossless.Images, export => Assert.Equal(Pixels(file), Pixels(export.Path)));
     }
 
     [Fact]
