@@ -125,6 +125,12 @@ internal static class ColorProcessing
             throw TextCatalog.InvalidData("Error.UnsupportedCicp");
         }
 
+        // The colour type alone leaves a grayscale image with one colour channel, so gray pixels are
+        // first turned into RGB, which keeps their code values.
+        if (image.ColorSpace == ColorSpace.Gray)
+        {
+            image.ColorSpace = ColorSpace.sRGB;
+        }
         image.ColorType = image.HasAlpha ? ColorType.TrueColorAlpha : ColorType.TrueColor;
         using var pixels = image.GetPixels();
         int channels = (int)pixels.Channels;

@@ -9,7 +9,7 @@ public sealed class ColourTests : IDisposable
 
     public void Dispose() => _folder.Dispose();
 
-    private string Hdr(string name, params byte[][] chunks) => _folder.Write(name, TestImages.Png(32, 16, (x, y) => (x / 32.0, .6, .3, 1), 16, false, chunks));
+    private string Hdr(string name, params byte[][] chunks) => _folder.Write(name, TestImages.Png(32, 16, (x, y) => (x / 32.0, .6, .3, 1), 16, false, false, chunks));
 
     [Fact]
     public void PqSignalledPngIsToneMappedToSrgb()
@@ -19,6 +19,10 @@ public sealed class ColourTests : IDisposable
         Assert.Contains("HdrMapped", result.Images[0].Warnings);
         Assert.Equal(("HdrPq", true, "cICP 9/16/0/1", 16u), (result.Analysis!.DynamicRangeKey, result.Analysis.ToneMapped, result.Analysis.ColorProfile, result.Analysis.BitDepth));
         Assert.Equal((32u, 16u), (result.Width, result.Height));
+
+        // A gray image keeps its signal: it maps to the same pixels as the RGB image of that grey.
+        byte[] Mapped(string name, bool gray) => new ImageMagick.MagickImage(File.ReadAllBytes(_converter.Convert(_folder.Write(name, TestImages.Png(8, 8, (x, y) => (x / 8.0, x / 8.0, x / 8.0, 1), 8, true, gray, TestImages.Chunk("cICP", [9, 16, 0, 1]))), new ConversionOptions(_folder.Output, QualityMode.Lossless)).OutputPath), new ImageMagick.MagickReadSettings()).ToByteArray(ImageMagick.MagickFormat.Rgba);
+        Assert.Equal(Mapped("rgb.png", false), Mapped("gray.png", true));
     }
 
     [Fact]

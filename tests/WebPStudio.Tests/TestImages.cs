@@ -8,10 +8,10 @@ namespace WebPStudio.Tests;
 /// <summary>Writes the small images that the tests use, and a folder that is removed afterwards.</summary>
 internal static class TestImages
 {
-    /// <summary>A colour (RGB, or RGBA with alpha) PNG of 8 or 16 bits; extra chunks go before IDAT.</summary>
-    public static byte[] Png(int width, int height, Func<int, int, (double R, double G, double B, double A)> pixel, int depth = 8, bool alpha = false, params byte[][] chunks)
+    /// <summary>A colour (RGB, or RGBA with alpha) or gray (from R) PNG of 8 or 16 bits; extra chunks go before IDAT.</summary>
+    public static byte[] Png(int width, int height, Func<int, int, (double R, double G, double B, double A)> pixel, int depth = 8, bool alpha = false, bool gray = false, params byte[][] chunks)
     {
-        int channels = alpha ? 4 : 3, bytes = depth / 8, maximum = (1 << depth) - 1;
+        int channels = (gray ? 1 : 3) + (alpha ? 1 : 0), bytes = depth / 8, maximum = (1 << depth) - 1;
         var raw = new MemoryStream();
         for (int y = 0; y < height; y++)
         {
@@ -19,7 +19,7 @@ internal static class TestImages
             for (int x = 0; x < width; x++)
             {
                 var (r, g, b, a) = pixel(x, y);
-                foreach (double value in new[] { r, g, b, a }.Take(channels))
+                foreach (double value in (gray ? new[] { r, a } : new[] { r, g, b, a }).Take(channels))
                 {
                     int sample = (int)Math.Round(Math.Clamp(value, 0, 1) * maximum);
                     if (bytes == 2) raw.WriteByte((byte)(sample >> 8));
@@ -34,7 +34,7 @@ internal static class TestImages
         BinaryPrimitives.WriteInt32BigEndian(header, width);
         BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
         header[8] = (byte)depth;
-        header[9] = (byte)(alpha ? 6 : 2);
+        header[9] = (byte)((gray ? 0 : 2) + (alpha ? 4 : 0));
         return [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, .. Chunk("IHDR", header), .. chunks.SelectMany(c => c), .. Chunk("IDAT", compressed.ToArray()), .. Chunk("IEND", [])];
     }
 
