@@ -149,9 +149,11 @@ public sealed class WebPConverter
         // If no quality reached the threshold, the last one tried was 88. Quality 82 is returned
         // instead as a compromise, and the export adds the AutoBalanced warning.
         if (best?.Similarity is < AutoSimilarityThreshold && balanced is not null) best = balanced;
-        // Images with at most 512 distinct RGBA values also get a lossless attempt. It is kept
-        // only if it is no larger, and it is recorded with similarity 1.
-        if (HasFewColors(reference))
+        // Images with at most 512 distinct RGBA values also get a lossless attempt. They are counted
+        // on a copy reduced by point sampling, which makes no new colours, unlike the Lanczos
+        // reference. The attempt is kept only if it is no larger, and it is recorded with similarity 1.
+        using var sample = source.Clone(); sample.FilterType = ImageMagick.FilterType.Point; sample.Resize(new MagickGeometry(1280) { Greater = true });
+        if (HasFewColors(sample.ToByteArray(MagickFormat.Rgba)))
         {
             cancellation.ThrowIfCancellationRequested();
             report?.Invoke(TextCatalog.Message("CheckingLossless"));

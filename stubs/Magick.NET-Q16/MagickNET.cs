@@ -35,7 +35,7 @@ public enum MagickFormat { Unknown, Jpeg, Png, Png8, Png24, Png32, Png48, Png64,
 
 public enum AlphaOption { Remove }
 
-public enum FilterType { Lanczos }
+public enum FilterType { Lanczos, Point }
 
 public enum ColorType { TrueColor, TrueColorAlpha }
 

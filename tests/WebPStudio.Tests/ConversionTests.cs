@@ -47,8 +47,11 @@ public sealed class ConversionTests : IDisposable
     public void FewColoursAreKeptLosslessInAutomaticMode()
     {
         var result = Convert(_folder.Write("flat.png", TestImages.Png(60, 40, (x, y) => x < 30 ? (1, 0, 0, 1) : (0, 0, 1, 1))));
+        // Wider than the 1280 px comparison copy, whose resampled edges blend into many more colours.
+        var wide = Convert(_folder.Write("stripes.png", TestImages.Png(1400, 16, (x, y) => ((x + 2 * y) / 5 % 4) switch { 0 => (1, 0, 0, 1), 1 => (0, 1, 0, 1), 2 => (0, 0, 1, 1), _ => (1, 1, 1, 1) })));
 
         Assert.Equal((true, 100, (double?)1), (result.Lossless, result.Quality, result.Similarity));
+        Assert.True(wide.Lossless);
     }
 
     [Fact]
