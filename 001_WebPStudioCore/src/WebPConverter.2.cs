@@ -152,7 +152,7 @@ public sealed class WebPConverter
         // Images with at most 512 distinct RGBA values also get a lossless attempt. They are counted
         // on a copy reduced by point sampling, which makes no new colours, unlike the Lanczos
         // reference. The attempt is kept only if it is no larger, and it is recorded with similarity 1.
-        using var sample = source.Clone(); sample.FilterType = ImageMagick.FilterType.Point; sample.Resize(new MagickGeometry(1280) { Greater = true });
+        using var sample = source.Clone(); ResizeDown(sample, 1280, ImageMagick.FilterType.Point);
         if (HasFewColors(sample.ToByteArray(MagickFormat.Rgba)))
         {
             cancellation.ThrowIfCancellationRequested();
@@ -292,11 +292,11 @@ public sealed class WebPConverter
         }
         finally { stream.Position = 0; }
     }
-    private static void ResizeDown(IMagickImage<ushort> image, int maximum)
+    private static void ResizeDown(IMagickImage<ushort> image, int maximum, ImageMagick.FilterType filter = ImageMagick.FilterType.Lanczos)
     {
         if (maximum > 0 && Math.Max(image.Width, image.Height) > maximum)
         {
-            image.FilterType = ImageMagick.FilterType.Lanczos;
+            image.FilterType = filter;
             // Greater only shrinks the image, keeping the aspect ratio with the long side at the
             // maximum.
             image.Resize(new MagickGeometry((uint)maximum) { Greater = true });

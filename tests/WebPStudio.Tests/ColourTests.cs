@@ -21,7 +21,7 @@ public sealed class ColourTests : IDisposable
         Assert.Equal((32u, 16u), (result.Width, result.Height));
 
         // A gray image keeps its signal: it maps to the same pixels as the RGB image of that grey.
-        byte[] Mapped(string name, bool gray) => new ImageMagick.MagickImage(File.ReadAllBytes(_converter.Convert(_folder.Write(name, TestImages.Png(8, 8, (x, y) => (x / 8.0, x / 8.0, x / 8.0, 1), 8, true, gray, TestImages.Chunk("cICP", [9, 16, 0, 1]))), new ConversionOptions(_folder.Output, QualityMode.Lossless)).OutputPath), new ImageMagick.MagickReadSettings()).ToByteArray(ImageMagick.MagickFormat.Rgba);
+        byte[] Mapped(string name, bool gray) => TestImages.Pixels(_converter.Convert(_folder.Write(name, TestImages.Png(8, 8, (x, y) => (x / 8.0, x / 8.0, x / 8.0, 1), 8, true, gray, TestImages.Chunk("cICP", [9, 16, 0, 1]))), new ConversionOptions(_folder.Output, QualityMode.Lossless)).OutputPath);
         Assert.Equal(Mapped("rgb.png", false), Mapped("gray.png", true));
     }
 

@@ -39,8 +39,7 @@ public sealed class ConversionTests : IDisposable
         Assert.Equal((37, false, (double?)null), (manual.Quality, manual.Lossless, manual.Similarity));
         Assert.Equal((100, true), (lossless.Quality, lossless.Lossless));
         Assert.Equal(Path.Combine(_folder.Output, "photo (2).webp"), lossless.OutputPath);
-        byte[] Pixels(string path) => new ImageMagick.MagickImage(File.ReadAllBytes(path), new ImageMagick.MagickReadSettings()).ToByteArray(ImageMagick.MagickFormat.Rgba);
-        Assert.All(lossless.Images, export => Assert.Equal(Pixels(file), Pixels(export.Path)));
+        Assert.All(lossless.Images, export => Assert.Equal(TestImages.Pixels(file), TestImages.Pixels(export.Path)));
     }
 
     [Fact]

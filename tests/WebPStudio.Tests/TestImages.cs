@@ -63,6 +63,13 @@ internal static class TestImages
         return chunk;
     }
 
+    /// <summary>The 8-bit RGBA pixels of an image file, as the engine decodes it.</summary>
+    public static byte[] Pixels(string path)
+    {
+        using var image = new ImageMagick.MagickImage(File.ReadAllBytes(path), new ImageMagick.MagickReadSettings());
+        return image.ToByteArray(ImageMagick.MagickFormat.Rgba);
+    }
+
     /// <summary>The width and height in a PNG's IHDR.</summary>
     public static (int Width, int Height) PngSize(byte[] png) => (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
 
