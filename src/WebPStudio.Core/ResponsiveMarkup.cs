@@ -8,15 +8,15 @@ public static class ResponsiveMarkup
     public static string Create(IReadOnlyList<ExportedImage> images)
     {
         // The fallback is the widest WebP image.
-        var supported = images.Where(i => i.Format == ExportFormat.WebP)
+        var webpImages = images.Where(i => i.Format == ExportFormat.WebP)
             .OrderBy(i => i.Width).ToArray();
         // Sorted by width, so the last entry is the widest; its dimensions fill the img width and
         // height.
-        var fallback = supported[^1];
+        var fallback = webpImages[^1];
 
         // At each width only the smallest file is listed, so duplicate widths collapse to one
         // srcset candidate.
-        var webpSource = supported.GroupBy(i => i.Width).Select(g => g.MinBy(i => i.Bytes))
+        var webpSource = webpImages.GroupBy(i => i.Width).Select(g => g.MinBy(i => i.Bytes))
             .OrderBy(i => i.Width).Select(i => $"{EncodedFileName(i)} {i.Width}w");
 
         return """
@@ -24,9 +24,9 @@ public static class ResponsiveMarkup
                <picture>
 
                """ +
-               (AvifSourceSet(images) is not { Length: > 0 } au
+               (AvifSourceSet(images) is not { Length: > 0 } avifSourceSet
                    ? ""
-                   : $"  <source type=\"image/avif\" srcset=\"{au}\" sizes=\"100vw\">\n") +
+                   : $"  <source type=\"image/avif\" srcset=\"{avifSourceSet}\" sizes=\"100vw\">\n") +
                $"  <img src=\"{EncodedFileName(fallback)}\" srcset=\"{string.Join(", ", webpSource)}\" sizes=\"100vw\"\n" +
                $"       width=\"{fallback.Width}\" height=\"{fallback.Height}\" alt=\"\" decoding=\"async\">\n</picture>\n";
     }

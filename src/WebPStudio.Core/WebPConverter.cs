@@ -60,7 +60,7 @@ public sealed class WebPConverter
         // areas do not turn black.
         if (!options.PreserveTransparency) { source.BackgroundColor = MagickColors.White; source.Alpha(AlphaOption.Remove); }
         source.Depth = 8; source.Strip();
-        var exported = new List<ExportedImage>(); var createdFiles = new List<string>(); string? responsiveManifest = null;
+        var exported = new List<ExportedImage>(); var createdFiles = new List<string>(); string? snippetPath = null;
         // The first width is always the full processed width. Responsive widths are added only
         // when strictly smaller, without duplicates and largest first. Because WebP comes first in
         // the format list, exported[0] is always the full-width WebP.
@@ -93,10 +93,10 @@ public sealed class WebPConverter
             string file = WriteUnique(path, options.OutputDirectory, encoded.Bytes, cancellation, extension, tag);
             createdFiles.Add(file); exported.Add(new ExportedImage(file, format, encoded.Bytes.Length, image.Width, image.Height, encoded.Quality, encoded.Lossless, encoded.Similarity, encoded.TargetMet, warnings));
             }
-            if (options.Responsive is not null) { responsiveManifest = WriteUnique(path, options.OutputDirectory, System.Text.Encoding.UTF8.GetBytes(ResponsiveMarkup.Create(exported)), cancellation, "html", "-responsive"); createdFiles.Add(responsiveManifest); }
+            if (options.Responsive is not null) { snippetPath = WriteUnique(path, options.OutputDirectory, System.Text.Encoding.UTF8.GetBytes(ResponsiveMarkup.Create(exported)), cancellation, "html", "-responsive"); createdFiles.Add(snippetPath); }
             cancellation.ThrowIfCancellationRequested();
             var preferred = exported[0];
-            return new ConversionResult(preferred.Path, original, preferred.Bytes, preferred.Width, preferred.Height, preferred.Quality, preferred.Lossless, preferred.Similarity, exported.AsReadOnly(), responsiveManifest, sourceAnalysis);
+            return new ConversionResult(preferred.Path, original, preferred.Bytes, preferred.Width, preferred.Height, preferred.Quality, preferred.Lossless, preferred.Similarity, exported.AsReadOnly(), snippetPath, sourceAnalysis);
         }
         catch
         {
@@ -200,14 +200,14 @@ public sealed class WebPConverter
             // the square root of the size ratio, with an 8% margin, clamped to 0.5–0.85. For
             // example, a 100 000-byte target against a 400 000-byte floor gives sqrt(0.25)·0.92 =
             // 0.46, clamped to 0.5, so a 2000 px long side becomes 1000.
-            double area = Math.Clamp(Math.Sqrt(target.Bytes / (double)floor.Bytes.Length) * .92, .5, .85);
-            int next = Math.Max(64, (int)Math.Floor(Math.Max(source.Width, source.Height) * area));
+            double scale = Math.Clamp(Math.Sqrt(target.Bytes / (double)floor.Bytes.Length) * .92, .5, .85);
+            int next = Math.Max(64, (int)Math.Floor(Math.Max(source.Width, source.Height) * scale));
             ResizeDown(source, next);
         }
     }
     private static byte[] EncodeFormat(IMagickImage<ushort> source, ExportFormat format, int quality, bool lossless)
     {
-        if (format == ExportFormat.WebP) return Encode(source, quality, lossless);
+        if (format == ExportFormat.WebP) return EncodeWebP(source, quality, lossless);
         // Lossy AVIF quality is capped at 99, so only the lossless path ever encodes at 100.
         using var image = source.Clone(); image.Depth = 8; image.Quality = (uint)(lossless ? 100 : Math.Min(quality, 99));
         image.Settings.SetDefine(MagickFormat.Heic, "speed", 6);
@@ -302,7 +302,7 @@ public sealed class WebPConverter
             image.Resize(new MagickGeometry((uint)maximum) { Greater = true });
         }
     }
-    private static byte[] Encode(IMagickImage<ushort> source, int quality, bool lossless)
+    private static byte[] EncodeWebP(IMagickImage<ushort> source, int quality, bool lossless)
     {
         using var image = source.Clone(); image.Quality = (uint)quality;
         image.Settings.SetDefine(MagickFormat.WebP, "lossless", lossless);
