@@ -38,8 +38,7 @@ public sealed class WebPConverter
         cancellation.ThrowIfCancellationRequested();
         return new ImageInfo(Path.GetFullPath(path), input.Length, width, height, preview, analysis);
     }
-    public ConversionResult Convert(string path, ConversionOptions options, CancellationToken cancellation = default, Action<LocalizedMessage>? report = null) => Export(path, options, cancellation, report);
-    private ConversionResult Export(string path, ConversionOptions options, CancellationToken cancellation, Action<LocalizedMessage>? report)
+    public ConversionResult Convert(string path, ConversionOptions options, CancellationToken cancellation = default, Action<LocalizedMessage>? report = null)
     {
         Validate(options); cancellation.ThrowIfCancellationRequested();
         using var input = OpenValidated(path); using var source = ReadImage(input, path); var sourceAnalysis = SourceAnalysis.Read(input, source); long original = input.Length; source.AutoOrient();
