@@ -6,7 +6,7 @@ namespace WebPStudio.Core;
 public sealed record ResizeSettings(uint Width, uint Height, bool KeepAspectRatio, bool AllowUpscaling)
 {
     /// <summary>The longest side that WebP can store.</summary>
-    public const uint MaximumSide = 16_383;
+    public const int MaximumSide = 16_383;
 
     /// <summary>
     /// Accepts plain digits only, as MainWindow's other number fields do; anything else raises

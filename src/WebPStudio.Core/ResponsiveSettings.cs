@@ -22,7 +22,7 @@ public sealed record ResponsiveSettings(IReadOnlyList<int> Widths)
     /// <summary>At least one width, each from 1 to 16383, WebP's limit.</summary>
     public void Validate()
     {
-        if (Widths.Count == 0 || Widths.Any(width => width is < 1 or > (int)ResizeSettings.MaximumSide))
+        if (Widths.Count == 0 || Widths.Any(width => width is < 1 or > ResizeSettings.MaximumSide))
         {
             throw TextCatalog.Argument("Error.ResponsiveWidths");
         }

@@ -54,7 +54,7 @@ public sealed class WebPConverter
         else ResizeDown(source, options.MaxDimension);
         // WebP cannot store a side longer than 16383 px, so larger results are refused before any
         // encoding.
-        if (source.Width > 16_383 || source.Height > 16_383) throw TextCatalog.InvalidData("Error.WebPDimension");
+        if (source.Width > ResizeSettings.MaximumSide || source.Height > ResizeSettings.MaximumSide) throw TextCatalog.InvalidData("Error.WebPDimension");
         // Without transparency, alpha is flattened onto white rather than dropped, so transparent
         // areas do not turn black.
         if (!options.PreserveTransparency) { source.BackgroundColor = MagickColors.White; source.Alpha(AlphaOption.Remove); }
@@ -111,7 +111,7 @@ public sealed class WebPConverter
         SafePaths.Normalize(options.OutputDirectory);
         if (!Enum.IsDefined(options.Mode) || !Enum.IsDefined(options.Preset)) throw TextCatalog.Argument("Error.QualityMode");
         if (options.Quality is < 1 or > 100) throw TextCatalog.Argument("Error.Quality");
-        if (options.MaxDimension is < 0 or > 16_383) throw TextCatalog.Argument("Error.MaxDimension");
+        if (options.MaxDimension is < 0 or > ResizeSettings.MaximumSide) throw TextCatalog.Argument("Error.MaxDimension");
         if (options.Preset == WebPreset.None)
         {
             options.CustomResize?.Validate();
