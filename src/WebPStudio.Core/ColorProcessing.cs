@@ -1,10 +1,11 @@
 using ImageMagick;
+using System.Buffers.Binary;
 
 namespace WebPStudio.Core;
 
 internal static class SourceAnalysis
 {
-    public static ImageAnalysis Read(System.IO.Stream stream, IMagickImage<ushort> image)
+    public static ImageAnalysis Read(Stream stream, IMagickImage<ushort> image)
     {
         uint depth = image.Depth;
         CicpInfo? cicp = null;
@@ -14,14 +15,14 @@ internal static class SourceAnalysis
         {
             stream.Position = 0;
             if (stream.Read(header) == header.Length
-                && System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(header) == signature)
+                && BinaryPrimitives.ReadUInt64BigEndian(header) == signature)
             {
                 // Each pass needs at least 12 bytes left: an 8-byte length/type header plus the
                 // 4-byte CRC of an empty chunk.
                 while (stream.Position <= stream.Length - 12)
                 {
                     stream.ReadExactly(header);
-                    var length = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header[..4]);
+                    var length = BinaryPrimitives.ReadUInt32BigEndian(header[..4]);
                     // The declared data length plus its 4-byte CRC must fit in what remains, or
                     // the file is rejected as truncated.
                     if (length > stream.Length - stream.Position - 4)
@@ -45,7 +46,7 @@ internal static class SourceAnalysis
                         depth = information[8];
                         // Skips the IHDR CRC; byte 8 of IHDR is the per-channel bit depth, which
                         // replaces Magick's reported depth.
-                        stream.Seek(4, System.IO.SeekOrigin.Current);
+                        stream.Seek(4, SeekOrigin.Current);
                     }
                     else if (header[4..].SequenceEqual("cICP"u8))
                     {
@@ -69,7 +70,7 @@ internal static class SourceAnalysis
                                 crc = (crc >> 1) ^ ((crc & 1) == 0 ? 0 : 0xEDB88320);
                             }
                         }
-                        if (~crc != System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(chunk.AsSpan(4)))
+                        if (~crc != BinaryPrimitives.ReadUInt32BigEndian(chunk.AsSpan(4)))
                         {
                             throw TextCatalog.InvalidData("Error.ColorMetadata");
                         }
@@ -77,7 +78,7 @@ internal static class SourceAnalysis
                     }
                     else
                     {
-                        stream.Seek(length + 4L, System.IO.SeekOrigin.Current);
+                        stream.Seek(length + 4L, SeekOrigin.Current);
                     }
                 }
             }

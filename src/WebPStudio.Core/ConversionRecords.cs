@@ -1,6 +1,3 @@
-using ImageMagick;
-using System.Buffers;
-
 namespace WebPStudio.Core;
 
 public sealed record ConversionOptions(

@@ -11,7 +11,7 @@ public sealed record LocalizedMessage(string Key, params object[] Arguments)
 
 public sealed class TextCatalog : System.ComponentModel.INotifyPropertyChanged
 {
-    private static readonly IReadOnlyDictionary<string, Dictionary<string, string>> Catalogs = ((string[])["en", "hr", "de"]).ToDictionary(code => code, code =>
+    private static readonly IReadOnlyDictionary<string, Dictionary<string, string>> Catalogs = new[] { "en", "hr", "de" }.ToDictionary(code => code, code =>
     {
         // Each language JSON must be embedded under this resource name; a missing resource fails
         // the first use of the type.

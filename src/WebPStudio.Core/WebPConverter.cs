@@ -1,6 +1,5 @@
 using ImageMagick;
 using System.Buffers.Binary;
-using System.IO;
 namespace WebPStudio.Core;
 public sealed class WebPConverter
 {
@@ -48,7 +47,7 @@ public sealed class WebPConverter
         {
             var (width, height) = resize.Calculate(source.Width, source.Height);
             // A custom resize sets both sides explicitly, so the aspect ratio is not preserved.
-            source.FilterType = ImageMagick.FilterType.Lanczos;
+            source.FilterType = FilterType.Lanczos;
             source.Resize(new MagickGeometry(width, height) { IgnoreAspectRatio = true });
         }
         else ResizeDown(source, options.MaxDimension);
@@ -151,7 +150,7 @@ public sealed class WebPConverter
         // Images with at most 512 distinct RGBA values also get a lossless attempt. They are counted
         // on a copy reduced by point sampling, which makes no new colours, unlike the Lanczos
         // reference. The attempt is kept only if it is no larger, and it is recorded with similarity 1.
-        using var sample = source.Clone(); ResizeDown(sample, 1280, ImageMagick.FilterType.Point);
+        using var sample = source.Clone(); ResizeDown(sample, 1280, FilterType.Point);
         if (HasFewColors(sample.ToByteArray(MagickFormat.Rgba)))
         {
             cancellation.ThrowIfCancellationRequested();
@@ -219,7 +218,7 @@ public sealed class WebPConverter
     private static void ResizeWidth(IMagickImage<ushort> source, int width)
     {
         if (width < 1 || source.Width <= width) return;
-        source.FilterType = ImageMagick.FilterType.Lanczos;
+        source.FilterType = FilterType.Lanczos;
         // The height keeps the aspect ratio and is at least 1. For example, 4000×3000 at width
         // 1200 becomes 1200×900.
         uint height = Math.Max(1U, (uint)Math.Round(source.Height * (double)width / source.Width));
@@ -291,7 +290,7 @@ public sealed class WebPConverter
         }
         finally { stream.Position = 0; }
     }
-    private static void ResizeDown(IMagickImage<ushort> image, int maximum, ImageMagick.FilterType filter = ImageMagick.FilterType.Lanczos)
+    private static void ResizeDown(IMagickImage<ushort> image, int maximum, FilterType filter = FilterType.Lanczos)
     {
         if (maximum > 0 && Math.Max(image.Width, image.Height) > maximum)
         {
