@@ -130,20 +130,19 @@ public sealed class WebPConverter
         byte[] reference = comparison.ToByteArray(MagickFormat.Rgba);
         Encoded? best = null; Encoded? balanced = null;
         foreach (var quality in AutoQualities)
-            {
-                cancellation.ThrowIfCancellationRequested();
-                report?.Invoke(TextCatalog.Message("CheckingQuality", quality));
-                var bytes = EncodeFormat(source, format, quality, false);
-                cancellation.ThrowIfCancellationRequested();
-                { using var decoded = new MagickImage(bytes, new MagickReadSettings { Format = format == ExportFormat.Avif ? MagickFormat.Avif : MagickFormat.WebP }); ResizeDown(decoded, 1280); decoded.Depth = 8;
-                    double similarity = StructuralSimilarity.Measure(reference, decoded.ToByteArray(MagickFormat.Rgba), (int)comparison.Width, (int)comparison.Height);
-                    best = new(bytes, quality, false, similarity);
-                    if (quality == 82) balanced = best;
-                    // The qualities are tried in ascending order, so the first one that reaches
-                    // the similarity threshold is the smallest file that looks close enough.
-                    if (similarity >= AutoSimilarityThreshold) break;
-                }
-            }
+        {
+            cancellation.ThrowIfCancellationRequested();
+            report?.Invoke(TextCatalog.Message("CheckingQuality", quality));
+            var bytes = EncodeFormat(source, format, quality, false);
+            cancellation.ThrowIfCancellationRequested();
+            using var decoded = new MagickImage(bytes, new MagickReadSettings { Format = format == ExportFormat.Avif ? MagickFormat.Avif : MagickFormat.WebP }); ResizeDown(decoded, 1280); decoded.Depth = 8;
+            double similarity = StructuralSimilarity.Measure(reference, decoded.ToByteArray(MagickFormat.Rgba), (int)comparison.Width, (int)comparison.Height);
+            best = new(bytes, quality, false, similarity);
+            if (quality == 82) balanced = best;
+            // The qualities are tried in ascending order, so the first one that reaches
+            // the similarity threshold is the smallest file that looks close enough.
+            if (similarity >= AutoSimilarityThreshold) break;
+        }
         // If no quality reached the threshold, the last one tried was 88. Quality 82 is returned
         // instead as a compromise, and the export adds the AutoBalanced warning.
         if (best?.Similarity is < AutoSimilarityThreshold && balanced is not null) best = balanced;
