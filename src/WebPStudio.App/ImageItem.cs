@@ -62,23 +62,23 @@ public sealed class ImageItem : INotifyPropertyChanged
     public void Canceled() { _status = TextCatalog.Message("Stopped"); HasError = false; _error = null; _canceled = true; NotifyAll(); }
     public static BitmapSource Bitmap(byte[] bytes)
     {
-        using var ms = new MemoryStream(bytes);
-        var b = new BitmapImage();
-        b.BeginInit();
+        using var stream = new MemoryStream(bytes);
+        var bitmap = new BitmapImage();
+        bitmap.BeginInit();
         // OnLoad decodes the whole image during EndInit, so the stream can be disposed when the
         // method returns.
-        b.CacheOption = BitmapCacheOption.OnLoad;
-        b.StreamSource = ms;
-        b.EndInit();
+        bitmap.CacheOption = BitmapCacheOption.OnLoad;
+        bitmap.StreamSource = stream;
+        bitmap.EndInit();
         // A frozen bitmap can be read from other threads.
-        b.Freeze();
-        return b;
+        bitmap.Freeze();
+        return bitmap;
     }
     public static Brush Color(string hex)
     {
-        var b = (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
-        b.Freeze();
-        return b;
+        var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
+        brush.Freeze();
+        return brush;
     }
     public event PropertyChangedEventHandler? PropertyChanged;
     /// <summary>
