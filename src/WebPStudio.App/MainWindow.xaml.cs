@@ -366,13 +366,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 // Progress<T> captured here posts reports back to the UI thread; the guard drops
                 // reports that arrive after this item has finished, failed or been cancelled, so a
                 // late message cannot overwrite its final state.
-                var progress = new Progress<LocalizedMessage>(text =>
+                IProgress<LocalizedMessage> progress = new Progress<LocalizedMessage>(text =>
                 {
                     if (itemProcessing && _busy && !item.IsDone && !token.IsCancellationRequested) item.Working(text);
                 });
                 try
                 {
-                    var result = await Task.Run(() => _converter.Convert(item.Path, options, token, text => ((IProgress<LocalizedMessage>)progress).Report(text)), token);
+                    var result = await Task.Run(() => _converter.Convert(item.Path, options, token, text => progress.Report(text)), token);
                     item.Complete(result); completed++; _lastOutputDirectory = options.OutputDirectory;
                 }
                 catch (OperationCanceledException) { item.Canceled(); throw; }
@@ -459,7 +459,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Closing while busy is deferred: cancellation is requested and EndOperation closes the window
     /// once the running task unwinds, so no work is left writing after the window is gone.
     /// </summary>
-    private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void Window_Closing(object? sender, CancelEventArgs e)
     {
         if (!_busy) return;
         e.Cancel = true;
@@ -525,7 +525,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         get
         {
             var dimensions = WebPresets.Get((WebPreset)Math.Clamp(PresetIndex, 0, 3) + 1);
-            return TextCatalog.Get("PresetHint", dimensions.Item1, dimensions.Item2);
+            return TextCatalog.Get("PresetHint", dimensions.MaximumWidth, dimensions.TypicalHeight);
         }
     }
     /// <summary>

@@ -33,7 +33,7 @@ public sealed class PreviewWindow : Window
         // wired; with one item the selection never changes.
         if (result.Images.Count > 1) top.Children.Add(selector);
         root.Children.Add(top);
-        var pair = new Grid{}; pair.ColumnDefinitions.Add(new()); pair.ColumnDefinitions.Add(new() { Width = new GridLength(20) }); pair.ColumnDefinitions.Add(new()); Grid.SetRow(pair, 1);
+        var pair = new Grid(); pair.ColumnDefinitions.Add(new()); pair.ColumnDefinitions.Add(new() { Width = new GridLength(20) }); pair.ColumnDefinitions.Add(new()); Grid.SetRow(pair, 1);
         root.Children.Add(pair);
         pair.Children.Add(Panel(TextCatalog.Get("Original"), original, FileSize.Format(result.InputBytes)));
         // The first export's bytes arrive already rendered, so it needs no call to the loader; the
