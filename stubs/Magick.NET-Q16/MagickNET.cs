@@ -12,10 +12,10 @@ public static class MagickNET
 
 public static class ResourceLimits
 {
-    public static ulong Thread { get => Q8::ImageMagick.ResourceLimits.Thread; set => Q8::ImageMagick.ResourceLimits.Thread = value; }
-    public static ulong Memory { get => Q8::ImageMagick.ResourceLimits.Memory; set => Q8::ImageMagick.ResourceLimits.Memory = value; }
-    public static ulong ListLength { get => Q8::ImageMagick.ResourceLimits.ListLength; set => Q8::ImageMagick.ResourceLimits.ListLength = value; }
-    public static ulong Disk { get => Q8::ImageMagick.ResourceLimits.Disk; set => Q8::ImageMagick.ResourceLimits.Disk = value; }
+    public static ulong Thread { set => Q8::ImageMagick.ResourceLimits.Thread = value; }
+    public static ulong Memory { set => Q8::ImageMagick.ResourceLimits.Memory = value; }
+    public static ulong ListLength { set => Q8::ImageMagick.ResourceLimits.ListLength = value; }
+    public static ulong Disk { set => Q8::ImageMagick.ResourceLimits.Disk = value; }
 }
 
 /// <summary>Every error that the Q8 engine raises comes out as this type.</summary>
